@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Drawing.Imaging;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+
+namespace Ponte {
+/// <summary>
+/// Basic desktop: capture frames, inject input messages, and release held resources.
+/// </summary>
+public interface IDesktop {
+    byte[] Frame();
+    void Input(Dictionary<string,object> message);
+    void Release();
+}
+}
