@@ -20,6 +20,9 @@ namespace Ponte
         public void DisableInvitation() { throw new NotImplementedException(); }
         public void Revoke() { throw new NotImplementedException(); }
         public void Dispose() { throw new NotImplementedException(); }
-        public static string Text(Dictionary<string, object> message, string key) { throw new NotImplementedException(); }
+        /// <summary>
+        /// A string field of a message, or null when it is absent or not a string.
+        /// </summary>
+        public static string Text(Dictionary<string, object> message, string key) { object value; return message != null && message.TryGetValue(key, out value) ? value as string : null; }
     }
 }

@@ -5,8 +5,14 @@ namespace Ponte
 {
     public sealed class PcResponse
     {
-        public byte[] Bytes;
-        public string View;
+        /// <summary>
+        /// The body (empty for 204) and the response headers, names compared without case.
+        /// </summary>
+        public byte[] Bytes = new byte[0];
+        public readonly Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public string Header(string name) { string value; return Headers.TryGetValue(name, out value) ? value : null; }
+        public string View { get { return Header("X-Ponte-View"); } }
+        public Dictionary<string, object> Json() { throw new NotImplementedException(); }
     }
 
     public sealed class PcApi : IPcTransport

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ponte.Tests
 {
     public class StartTests
