@@ -410,13 +410,14 @@ internal sealed class HostWindow : Form {
 
         var convite=AddCard(75);ButtonOn(convite,UiText.Text("Compartilhar conexão"),24,18,230,38,(s,e)=>ShowPage(5),false);
 
-        var help=AddCard(147);
+        var help=AddCard(172);
         LabelOn(help,UiText.Text("Ajuda e dispositivos"),24,20,470,30,15,Ink,FontStyle.Bold);
         ButtonOn(help,UiText.Text("Configurar Tailscale"),24,65,204,38,ShowSetup,false);
         // If the revocation cannot be fully saved, access is paused so the devices are not left
         // connected.
         ButtonOn(help,UiText.Text("Remover dispositivos"),242,65,204,38,(s,e)=>{if(MessageBox.Show(UiText.Text("Todos os dispositivos perderão o acesso. O convite reutilizável também será revogado. Continuar?"),UiText.Text("Remover dispositivos"),MessageBoxButtons.YesNo,MessageBoxIcon.Exclamation,MessageBoxDefaultButton.Button2)==DialogResult.Yes){try{host.Revoke();}catch{host.Stop();MessageBox.Show(UiText.Text("Não foi possível salvar toda a remoção. O acesso foi pausado. Tente novamente."),"Ponte");}RefreshState();}},false);
         LabelOn(help,UiText.Text("Remova os dispositivos para cancelar os pareamentos salvos."),24,116,640,22,9,Muted);
+        devices=LabelOn(help,"",24,141,640,22,9,Ink);
     }
     private void BuildInvitation() {
         BackToHome();
