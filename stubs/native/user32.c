@@ -193,6 +193,12 @@ unsigned SendInput(unsigned count, INPUT *inputs, int size) {
                 if (m->flags & 0x8000) XTestFakeMotionEvent(x, -1, (int)((long)m->dx * DisplayWidth(x, DefaultScreen(x)) / 65536), (int)((long)m->dy * DisplayHeight(x, DefaultScreen(x)) / 65536), CurrentTime);
                 else XTestFakeRelativeMotionEvent(x, m->dx, m->dy, CurrentTime);
             }
+            /* A button going down activates the window under the pointer, as Windows does. */
+            if (m->flags & (0x2 | 0x8 | 0x20)) {
+                Window root, child = None; int rx, ry, wx, wy; unsigned mask;
+                XQueryPointer(x, DefaultRootWindow(x), &root, &child, &rx, &ry, &wx, &wy, &mask);
+                if (child) { XRaiseWindow(x, child); XSetInputFocus(x, child, RevertToPointerRoot, CurrentTime); }
+            }
             /* Left, right and middle down (0x2, 0x8, 0x20), each followed by its up flag. */
             for (unsigned i = 0; i < 6; ++i) if (m->flags & (2u << i)) XTestFakeButtonEvent(x, "\1\3\2"[i / 2], i % 2 == 0, CurrentTime);
             if (m->flags & 0x800) wheel(4, 5, m->data);
