@@ -51,14 +51,17 @@ namespace Ponte
         public RemoteFrame ViewFrame(int width, int quality)
         {
             lock (gate)
-                return new RemoteFrame { Bytes = Capture(View(), width, quality), View = view, TaskbarMode = area != null && !Taskbar().IsEmpty ? "separate" : "none" };
+                return new RemoteFrame { Bytes = Capture(View(), width, quality), View = view, TaskbarMode = TaskbarMode() };
         }
 
         public RemoteFrame TaskbarFrame()
         {
             var band = Taskbar();
-            lock (gate) return new RemoteFrame { Bytes = band.IsEmpty ? new byte[0] : Capture(band, 0, Quality), View = view, TaskbarMode = "separate" };
+            lock (gate) return new RemoteFrame { Bytes = band.IsEmpty ? new byte[0] : Capture(band, 0, Quality), View = view, TaskbarMode = TaskbarMode() };
         }
+
+        // "separate": the view leaves the taskbar out and TaskbarFrame has it; "none": nothing apart.
+        string TaskbarMode() { return area != null && !Taskbar().IsEmpty ? "separate" : "none"; }
 
         public string RotationStatus { get { lock (gate) return rotation.Status; } }
 

@@ -63,6 +63,7 @@ Window GetForegroundWindow(void) {
     return end(1) ? w : 0;
 }
 
+/* GA_ROOTOWNER (3) and the others: the top-level window it belongs to. */
 Window GetAncestor(Window w, unsigned flags) { begin(); Window t = toplevel(w); return end(1) ? t : 0; }
 
 static int attributes(Window w, XWindowAttributes *a) { return w && XGetWindowAttributes(x, w, a) && !failed; }
