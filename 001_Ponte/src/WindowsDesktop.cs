@@ -67,7 +67,8 @@ namespace Ponte
 
         public void CheckAvailable()
         {
-            if (Locked) throw new InvalidOperationException(UiText.Text("A sessão do Windows está bloqueada."));
+            // The service answers with its own text.
+            if (Locked) throw new InvalidOperationException();
         }
 
         public object FocusState()
@@ -145,7 +146,7 @@ namespace Ponte
 
         public object Applications()
         {
-            lock (gate) return new Dictionary<string, object> { { "applications", applications.Snapshot() } };
+            lock (gate) return applications.Snapshot();
         }
 
         public void ActivateApplication(string id)
