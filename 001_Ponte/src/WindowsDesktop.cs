@@ -73,8 +73,13 @@ namespace Ponte
 
         public object FocusState()
         {
-            var type = UIA.AutomationElement.FocusedElement.Current.ControlType;
-            return new Dictionary<string, object> { { "editable", type == UIA.ControlType.Edit || type == UIA.ControlType.Document } };
+            var element = UIA.AutomationElement.FocusedElement;
+            var type = element.Current.ControlType;
+            object value;
+            // An edit or document takes text unless its value pattern says it is read-only.
+            bool editable = (type == UIA.ControlType.Edit || type == UIA.ControlType.Document) &&
+                !(element.TryGetCurrentPattern(UIA.ValuePattern.Pattern, out value) && ((UIA.ValuePattern)value).Current.IsReadOnly);
+            return new Dictionary<string, object> { { "editable", editable } };
         }
 
         public void Input(Dictionary<string, object> message)
