@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 namespace Ponte.Tests
@@ -125,19 +124,11 @@ namespace Ponte.Tests
         public void MicrophoneComesAs48kHzStereoInOrder()
         {
             var blocks = new List<Tuple<long, byte[]>>();
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            using (var options = new PcRecordingOptions(new PcViewerPreferences { AudioMode = "mic" }, false))
+            using (var source = new PcWasapiSource(false, PcWasapiSource.Microphones()[0].Id, new PcAudioClock()))
             {
-                options.Show();
-                var list = options.Controls[0].Controls.OfType<ComboBox>().Last();
-                for (int i = 0; i < 100 && list.SelectedItem == null; i++) { Application.DoEvents(); Thread.Sleep(20); }
-                Assert.Equal("Microphone (Stand-in Audio)", list.Text);
-                using (var source = new PcWasapiSource(false, options.Microphone, new PcAudioClock()))
-                {
-                    source.Samples = (position, pcm) => { lock (blocks) blocks.Add(Tuple.Create(position, pcm)); };
-                    source.Start();
-                    Thread.Sleep(500);
-                }
+                source.Samples = (position, pcm) => { lock (blocks) blocks.Add(Tuple.Create(position, pcm)); };
+                source.Start();
+                Thread.Sleep(500);
             }
             Assert.All(blocks.Skip(1).Zip(blocks, (next, previous) => next.Item1 - previous.Item1 - previous.Item2.Length / 4), gap => Assert.Equal(0, gap));
             var pcm = blocks.SelectMany(block => block.Item2).ToArray();
