@@ -1,8 +1,8 @@
 /* Stand-in for mfplat.dll (Media Foundation) off Windows: built as libmfplat.so beside Ponte.exe.
    MFStartup/MFShutdown, and the plain objects: attributes/media types (IMFAttributes with GUID,
    UINT32 and UINT64 values), samples (IMFSample: time, duration, buffers) and memory buffers
-   (IMFMediaBuffer). Other stand-ins (the sink writer) reach these objects only through their
-   vtables; a camera stand-in can make them with the same functions. */
+   (IMFMediaBuffer). Other stand-ins (the sink writer, the camera's source reader) reach these
+   objects only through their vtables and make them with the same functions. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -89,6 +89,13 @@ static HRESULT GetTotalLength(Sample *self, uint32_t *length)
     for (int i = 0; i < self->count; i++) *length += ((Buffer *)self->buffers[i])->length;
     return 0;
 }
+/* Every sample here holds one buffer, so it is already contiguous; joining several is left out. */
+static HRESULT ConvertToContiguousBuffer(Sample *self, Object **buffer)
+{
+    if (self->count != 1) return NOTIMPL;
+    AddRef(self->buffers[0]); *buffer = self->buffers[0];
+    return 0;
+}
 static void SampleDone(Object *self)
 {
     Sample *sample = (Sample *)self;
@@ -116,7 +123,7 @@ static void Tables(void)
     Fill(sampleVt, 47);
     sampleVt[35] = (void *)GetSampleTime; sampleVt[36] = (void *)SetSampleTime;
     sampleVt[37] = (void *)GetSampleDuration; sampleVt[38] = (void *)SetSampleDuration;
-    sampleVt[42] = (void *)AddBuffer; sampleVt[45] = (void *)GetTotalLength;
+    sampleVt[41] = (void *)ConvertToContiguousBuffer; sampleVt[42] = (void *)AddBuffer; sampleVt[45] = (void *)GetTotalLength;
     void *buffer[8] = { (void *)NotImpl, (void *)AddRef, (void *)Release, (void *)Lock, (void *)Unlock,
         (void *)GetCurrentLength, (void *)SetCurrentLength, (void *)GetMaxLength };
     memcpy(bufferVt, buffer, sizeof buffer);
@@ -126,6 +133,8 @@ static void Tables(void)
 HRESULT MFStartup(int32_t version, int32_t flags) { Tables(); return version == 0x20070 ? 0 : (HRESULT)0xC00D36E3; }
 HRESULT MFShutdown(void) { return 0; }
 HRESULT MFCreateMediaType(Object **type) { Tables(); *type = Make(sizeof(Attributes), typeVt, NULL); return 0; }
+/* An attribute store is a media type's attributes part. */
+HRESULT MFCreateAttributes(Object **attributes, uint32_t size) { return MFCreateMediaType(attributes); }
 HRESULT MFCreateSample(Object **sample) { Tables(); *sample = Make(sizeof(Sample), sampleVt, SampleDone); return 0; }
 HRESULT MFCreateMemoryBuffer(int32_t size, Object **buffer)
 {
