@@ -15,10 +15,7 @@ namespace Ponte.Tests
         [Fact]
         public void FindAddressShowsWhatTailscaleServes()
         {
-            string before = Environment.CurrentDirectory, folder = Path.Combine(Path.GetTempPath(), "ponte-address-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Environment.CurrentDirectory = folder;
-            try
+            SetupTests.InFolder(folder =>
             {
                 using (var window = new HostWindow(Path.Combine(folder, "data")))
                 {
@@ -35,8 +32,7 @@ namespace Ponte.Tests
                     Assert.Contains("https://" + Dns.GetHostName().ToLowerInvariant() + ".tailnet.ts.net:8443", Texts(window));
                     window.Close();
                 }
-            }
-            finally { Environment.CurrentDirectory = before; Directory.Delete(folder, true); }
+            });
         }
 
         [Theory]
@@ -106,6 +102,6 @@ namespace Ponte.Tests
             return new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(Controls));
         }
 
-        static string[] Texts(Control window) { return Controls(window).Select(control => control.Text).ToArray(); }
+        static string[] Texts(Control window) { return StartTests.Texts(window).ToArray(); }
     }
 }

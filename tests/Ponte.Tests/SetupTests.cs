@@ -11,17 +11,25 @@ namespace Ponte.Tests
         [Fact]
         public void TailscalePathFindsTheCliWhereHostWindowLooks()
         {
-            string before = Environment.CurrentDirectory, folder = Path.Combine(Path.GetTempPath(), "ponte-setup-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Environment.CurrentDirectory = folder;
-            try
+            InFolder(folder =>
             {
                 Assert.Null(Installer.TailscalePath());
                 string exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Tailscale", "tailscale.exe");
                 Directory.CreateDirectory(Path.GetDirectoryName(exe));
                 File.WriteAllText(exe, "");
                 Assert.Equal(Path.GetFullPath(exe), Path.GetFullPath(Installer.TailscalePath()));
-            }
+            });
+        }
+
+        /// <summary>
+        /// Runs the body in a new empty current folder, where Program Files resolves under Mono.
+        /// </summary>
+        internal static void InFolder(Action<string> body)
+        {
+            string before = Environment.CurrentDirectory, folder = Path.Combine(Path.GetTempPath(), "ponte-folder-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.CurrentDirectory = folder;
+            try { body(folder); }
             finally { Environment.CurrentDirectory = before; Directory.Delete(folder, true); }
         }
 

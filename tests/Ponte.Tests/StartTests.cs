@@ -28,7 +28,7 @@ namespace Ponte.Tests
             }
         }
 
-        static System.Collections.Generic.IEnumerable<string> Texts(Control control)
+        internal static System.Collections.Generic.IEnumerable<string> Texts(Control control)
         {
             return new[] { control.Text }.Concat(control.Controls.Cast<Control>().SelectMany(Texts));
         }
