@@ -12,7 +12,7 @@ namespace Ponte
 {
     /// <summary>
     /// The local service: a plain HTTP/1.1 server on 127.0.0.1 (one thread per connection, kept
-    /// alive between requests) answering the host protocol of DESIGN.md, and the pairing state.
+    /// alive between requests) answering the paths that paired devices call, and the pairing state.
     /// </summary>
     public sealed class Host : IDisposable
     {
