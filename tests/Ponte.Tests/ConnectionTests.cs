@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -85,7 +86,12 @@ namespace Ponte.Tests
 
         static void FindAddress(HostWindow window, string status)
         {
+            // Mono's WinForms context posts to the thread that made the first one, which may be
+            // another test's; the search's await resumes on this thread through the window instead.
+            var before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowContext(window));
             Click(window, "Encontrar endereço");
+            SynchronizationContext.SetSynchronizationContext(before);
             var clock = Stopwatch.StartNew();
             while (!Texts(window).Contains(status) && clock.Elapsed.TotalSeconds < 10) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
             Assert.Contains(status, Texts(window));
@@ -103,5 +109,12 @@ namespace Ponte.Tests
         }
 
         static string[] Texts(Control window) { return StartTests.Texts(window).ToArray(); }
+
+        sealed class WindowContext : SynchronizationContext
+        {
+            readonly Control window;
+            public WindowContext(Control window) { this.window = window; }
+            public override void Post(SendOrPostCallback callback, object state) { window.BeginInvoke(callback, state); }
+        }
     }
 }
