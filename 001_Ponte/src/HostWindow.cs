@@ -154,7 +154,7 @@ internal sealed class HostWindow : Form {
         bool busy=pcViewer!=null && !pcViewer.IsDisposed;
         try{UiText.Select(id,busy);}catch{MessageBox.Show(this,UiText.Text("Não foi possível salvar. Tente novamente."),"Ponte");return;}
         // While a viewer is open, the choice is kept as pending and the window is not rebuilt. The
-        // viewer's `FormClosed` handler applies it through `UiText.ApplyPending`.
+        // viewer's `FormClosed` handler applies it through this method, so the drafts are kept.
         if(busy){MessageBox.Show(this,UiText.Text("O idioma será aplicado quando o acesso remoto terminar."),"Ponte");return;}
         string[] draft=null;
         // The draft is captured only on page 4, and each field is found by its MaxLength (50 name,
@@ -234,7 +234,7 @@ internal sealed class HostWindow : Form {
         // The page is rebuilt only when it lists saved PCs (0 or 6), so the new last-access date
         // shows up.
         pcViewer.Connected=()=>{try{pcStore.MarkConnected(pairing);if(currentPage==0||currentPage==6)ShowPage(currentPage);}catch{MessageBox.Show(this,UiText.Text("O acesso está conectado, mas não foi possível salvar a data nos recentes."),"Ponte");}};
-        pcViewer.FormClosed+=(s,e)=>{pcViewer=null;UiText.ApplyPending();ShowPage(currentPage);};
+        pcViewer.FormClosed+=(s,e)=>{pcViewer=null;if(UiText.Pending!=null)ApplyLanguage(UiText.Pending);};
         pcViewer.Show();
     }
     public HostWindow():this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Ponte")){}

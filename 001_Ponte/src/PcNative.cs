@@ -287,9 +287,9 @@ namespace Ponte
                     // When the saved microphone is not found, the first one listed is chosen, so
                     // that narration can still start.
                     if (mic.SelectedIndex < 0 && mic.Items.Count > 0) mic.SelectedIndex = 0;
+                    RefreshChoice();
                 }
                 catch { if (!IsDisposed) note.Text = UiText.Text("Não foi possível listar os microfones. Confira as configurações de som do Windows."); }
-                if (!IsDisposed) RefreshChoice();
             };
             RefreshChoice();
         }

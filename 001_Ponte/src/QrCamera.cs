@@ -133,7 +133,7 @@ namespace Ponte
                     }
                     finally { PcMediaNative.Release(ref buffer); PcMediaNative.Release(ref sample); }
                 }
-            } catch (Exception) { Post(delegate { status.Text = UiText.Text("Não foi possível ler a câmera. Confira a permissão no Windows ou use uma imagem do QR Code."); }); }
+            } catch (Exception error) { Post(delegate { status.Text = error.GetType() == typeof(Exception) ? error.Message : UiText.Text("Não foi possível ler a câmera. Confira a permissão no Windows ou use uma imagem do QR Code."); }); }
             finally {
                 lock (sourceLock) { mediaSource = IntPtr.Zero; if (source != IntPtr.Zero) PcMediaNative.Call<PcMediaNative.Simple>(source, 12)(source); }
                 PcMediaNative.Release(ref current); PcMediaNative.Release(ref type); PcMediaNative.Release(ref reader); PcMediaNative.Release(ref source);

@@ -120,6 +120,25 @@ namespace Ponte.Tests
             Assert.Equal(new object[] { 1600, 75 }, new[] { "width", "quality" }.Select(k => transport.Calls.First(c => c.Item1 == "/frame").Item2[k]));
         }
 
+        [Fact]
+        public void ClosingTheViewerKeepsTheAddPcDraft()
+        {
+            var refused = new TcpListener(IPAddress.Loopback, 0);
+            refused.Start(); refused.Stop();
+            string folder = Path.Combine(Path.GetTempPath(), "ponte-draft-" + Guid.NewGuid().ToString("N"));
+            new PcPairingStore(Path.Combine(folder, "pcs.dat")).Put(new PcPairing { Name = "Sala", Address = "http://127.0.0.1:" + ((IPEndPoint)refused.LocalEndpoint).Port, Token = "t" });
+            using (var window = new HostWindow(folder))
+            {
+                window.Show();
+                foreach (var text in new[] { "Conectar", "Adicionar PC", "Preencher manualmente" }) { All(window).OfType<Button>().First(b => b.Text == text).PerformClick(); Application.DoEvents(); }
+                All(window).OfType<TextBox>().Single(t => t.MaxLength == 50).Text = "Cozinha";
+                Application.OpenForms.OfType<PcViewer>().Single().Close();
+                Application.DoEvents();
+                Assert.Equal("Cozinha", All(window).OfType<TextBox>().Single(t => t.MaxLength == 50).Text);
+                window.Close();
+            }
+        }
+
         [Theory]
         [InlineData(401, "Este PC não aceita mais este pareamento. Esqueça o PC e pareie novamente.", false)]
         [InlineData(409, "Outro dispositivo assumiu a tela.", false)]

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -38,6 +39,20 @@ namespace Ponte.Tests
             }
             finally { Environment.SetEnvironmentVariable("PONTE_CAMERA", null); File.Delete(path); }
             Assert.Equal(data.Encode(), read.Encode());
+        }
+
+        [Fact]
+        public void NoCameraSaysSo()
+        {
+            using (var camera = new QrCamera(d => { }))
+            {
+                camera.Show();
+                var status = camera.Controls.OfType<Label>().Single();
+                var clock = Stopwatch.StartNew();
+                while (status.Text == "Abrindo câmera…" && clock.Elapsed.TotalSeconds < 15) { Application.DoEvents(); Thread.Sleep(10); }
+                Assert.Equal("Nenhuma câmera disponível. Use uma imagem do QR Code.", status.Text);
+                camera.Close();
+            }
         }
     }
 }
