@@ -44,7 +44,7 @@ namespace Ponte.Tests
             using (var reader = JsonReaderWriterFactory.CreateJsonReader(typeof(UiText).Assembly.GetManifestResourceStream("ponte.i18n.json"), XmlDictionaryReaderQuotas.Max))
                 foreach (var entry in XElement.Load(reader).Elements()) catalog[(string)entry.Attribute("item") ?? entry.Name.LocalName] = entry.Elements().Count();
             string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..");
-            var texts = new[] { "001_Ponte", "002_PonteSetup" }.SelectMany(part => Directory.GetFiles(Path.Combine(root, part, "src"), "*.cs"))
+            var texts = new[] { "Ponte", "PonteSetup" }.SelectMany(part => Directory.GetFiles(Path.Combine(root, part, "src"), "*.cs"))
                 .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"UiText\.Text\(""((?:[^""\\]|\\.)*)""\)").Cast<Match>())
                 .Select(match => Regex.Unescape(match.Groups[1].Value)).Distinct().ToArray();
             Assert.True(texts.Length > 200);
