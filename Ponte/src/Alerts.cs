@@ -14,7 +14,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using UIA = System.Windows.Automation;
 
 namespace Ponte
 {
@@ -58,7 +57,7 @@ namespace Ponte
         {
             lock (gate)
             {
-                // Ids double as timestamps in Unix-style milliseconds since year 1 (ticks /
+                // Ids double as timestamps in milliseconds since year 1 (DateTime ticks /
                 // 10000), but never go backwards: if the clock steps back or two alerts land in
                 // the same millisecond, the previous id plus one wins, so cursors handed to the
                 // phone stay strictly increasing.

@@ -372,16 +372,16 @@ internal sealed class HostWindow : Form {
     }
     private void BuildAlerts() {
         heading.Text=UiText.Text("Seus avisos, por perto.");subheading.Text=UiText.Text("Escolha o que deve chamar sua atenção no celular.");
-        var status=AddCard(231);
-        LabelOn(status,UiText.Text("Envio de notificações"),24,21,520,36,17,Ink,FontStyle.Bold);
-        alertStatus=LabelOn(status,lastAlertStatus,24,63,620,38,11,Muted);
-        alertToggle=ButtonOn(status,UiText.Text("Ativar avisos"),24,114,179,40,ToggleAlerts,true);
-        ButtonOn(status,UiText.Text("Testar envio ao celular"),218,114,235,40,(s,e)=>{
+        var sending=AddCard(231);
+        LabelOn(sending,UiText.Text("Envio de notificações"),24,21,520,36,17,Ink,FontStyle.Bold);
+        alertStatus=LabelOn(sending,lastAlertStatus,24,63,620,38,11,Muted);
+        alertToggle=ButtonOn(sending,UiText.Text("Ativar avisos"),24,114,179,40,ToggleAlerts,true);
+        ButtonOn(sending,UiText.Text("Testar envio ao celular"),218,114,235,40,(s,e)=>{
             if(!host.Active){MessageBox.Show(UiText.Text("Ative o acesso na aba Início para enviar o teste."),"Ponte");return;}
             alerts.Add("Ponte",UiText.Text("Teste de envio do Ponte"),UiText.Text("Este teste verifica o envio ao celular. Não confirma a captura dos avisos de outros programas."));
             feedback.Text=monitor.Enabled?UiText.Text("Teste enviado. Confira no celular."):UiText.Text("Teste enviado. A captura dos programas está pausada.");
         },false);
-        LabelOn(status,UiText.Text("O teste verifica o envio ao celular. Para receber avisos dos programas,\nmantenha os avisos ativos. Sua escolha será lembrada ao ativar o acesso."),24,168,650,50,9,Muted);
+        LabelOn(sending,UiText.Text("O teste verifica o envio ao celular. Para receber avisos dos programas,\nmantenha os avisos ativos. Sua escolha será lembrada ao ativar o acesso."),24,168,650,50,9,Muted);
         var apps=AddCard(330);
         LabelOn(apps,UiText.Text("Quais programas podem avisar?"),24,22,590,32,17,Ink,FontStyle.Bold);
         LabelOn(apps,UiText.Text("Use o nome exibido na central do Windows, um por linha.\nO Codex também pode aparecer como ChatGPT."),24,64,625,50,10,Muted);
@@ -408,7 +408,7 @@ internal sealed class HostWindow : Form {
         ButtonOn(endpoint,UiText.Text("Copiar"),238,168,105,39,(s,e)=>Copy(savedAddress,UiText.Text("Endereço copiado.")),false);
         networkStatus=LabelOn(endpoint,"",365,164,W(endpoint)-389,54,9,Muted);networkStatus.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
 
-        var convite=AddCard(75);ButtonOn(convite,UiText.Text("Compartilhar conexão"),24,18,230,38,(s,e)=>ShowPage(5),false);
+        var share=AddCard(75);ButtonOn(share,UiText.Text("Compartilhar conexão"),24,18,230,38,(s,e)=>ShowPage(5),false);
 
         var help=AddCard(172);
         LabelOn(help,UiText.Text("Ajuda e dispositivos"),24,20,470,30,15,Ink,FontStyle.Bold);
@@ -500,8 +500,7 @@ internal sealed class HostWindow : Form {
         if(findAddress!=null)findAddress.Enabled=false;
         if(networkStatus!=null)networkStatus.Text=UiText.Text("Consultando o Tailscale…");
         try{
-            string status=await Task.Run(()=>ReadServeStatus());
-            string discovered=ConnectionAddress.FromServeStatus(status);
+            string discovered=ConnectionAddress.FromServeStatus(await Task.Run(()=>ReadServeStatus()));
             if(discovered!=null){
                 savedAddress=discovered;
                 if(!IsDisposed&&(currentPage==2||currentPage==5)){

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 
 namespace Ponte {
 /// <summary>
-/// Reads, tests and applies display modes. Guard restores the original mode when disposed.
+/// Reads, tests and applies display modes. Guard starts a watchdog that puts the original mode back if this process ends; disposing it stops the watchdog.
 /// </summary>
 public interface IDisplayDriver {
     DisplayMode Read();

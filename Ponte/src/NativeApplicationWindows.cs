@@ -12,20 +12,20 @@ namespace Ponte
 sealed class NativeApplicationWindows:IApplicationWindows
 {
     delegate bool Enumerate(IntPtr window,IntPtr parameter);
-    [DllImport("user32.dll",EntryPoint="EnumWindows")]static extern bool AppEnum(Enumerate callback,IntPtr parameter);
-    [DllImport("user32.dll",EntryPoint="GetForegroundWindow")]static extern IntPtr AppForeground();
-    [DllImport("user32.dll",EntryPoint="GetAncestor")]static extern IntPtr AppAncestor(IntPtr window,uint flags);
-    [DllImport("user32.dll",EntryPoint="IsWindowVisible")]static extern bool AppVisible(IntPtr window);
-    [DllImport("user32.dll",EntryPoint="IsWindow")]static extern bool AppExists(IntPtr window);
-    [DllImport("user32.dll",EntryPoint="GetWindow")]static extern IntPtr AppOwner(IntPtr window,uint command);
-    [DllImport("user32.dll",EntryPoint="GetWindowLongPtrW")]static extern IntPtr AppStyle(IntPtr window,int index);
-    [DllImport("user32.dll",EntryPoint="GetWindowThreadProcessId")]static extern uint AppPid(IntPtr window,out uint process);
-    [DllImport("user32.dll",EntryPoint="SetForegroundWindow")]static extern bool AppActivate(IntPtr window);
-    [DllImport("user32.dll",EntryPoint="IsIconic")]static extern bool AppMinimized(IntPtr window);
-    [DllImport("user32.dll",EntryPoint="ShowWindowAsync")]static extern bool AppRestore(IntPtr window,int command);
-    [DllImport("dwmapi.dll",EntryPoint="DwmGetWindowAttribute")]static extern int AppCloaked(IntPtr window,int attribute,out int value,int size);
-    [DllImport("user32.dll",EntryPoint="GetClassNameW",CharSet=CharSet.Unicode)]static extern int AppClass(IntPtr window,StringBuilder name,int size);
-    [DllImport("user32.dll",EntryPoint="GetWindowTextLengthW")]static extern int AppTitleLength(IntPtr window);
+    [DllImport("user32.dll",EntryPoint="EnumWindows")]static extern bool EnumWindows(Enumerate callback,IntPtr parameter);
+    [DllImport("user32.dll",EntryPoint="GetForegroundWindow")]static extern IntPtr GetForegroundWindow();
+    [DllImport("user32.dll",EntryPoint="GetAncestor")]static extern IntPtr GetAncestor(IntPtr window,uint flags);
+    [DllImport("user32.dll",EntryPoint="IsWindowVisible")]static extern bool IsWindowVisible(IntPtr window);
+    [DllImport("user32.dll",EntryPoint="IsWindow")]static extern bool IsWindow(IntPtr window);
+    [DllImport("user32.dll",EntryPoint="GetWindow")]static extern IntPtr GetWindow(IntPtr window,uint command);
+    [DllImport("user32.dll",EntryPoint="GetWindowLongPtrW")]static extern IntPtr GetWindowLongPtr(IntPtr window,int index);
+    [DllImport("user32.dll",EntryPoint="GetWindowThreadProcessId")]static extern uint GetWindowThreadProcessId(IntPtr window,out uint process);
+    [DllImport("user32.dll",EntryPoint="SetForegroundWindow")]static extern bool SetForegroundWindow(IntPtr window);
+    [DllImport("user32.dll",EntryPoint="IsIconic")]static extern bool IsIconic(IntPtr window);
+    [DllImport("user32.dll",EntryPoint="ShowWindowAsync")]static extern bool ShowWindowAsync(IntPtr window,int command);
+    [DllImport("dwmapi.dll",EntryPoint="DwmGetWindowAttribute")]static extern int DwmGetWindowAttribute(IntPtr window,int attribute,out int value,int size);
+    [DllImport("user32.dll",EntryPoint="GetClassNameW",CharSet=CharSet.Unicode)]static extern int GetClassName(IntPtr window,StringBuilder name,int size);
+    [DllImport("user32.dll",EntryPoint="GetWindowTextLengthW")]static extern int GetWindowTextLength(IntPtr window);
 
     readonly Dictionary<string,string> icons=new Dictionary<string,string>();
 
@@ -37,7 +37,7 @@ sealed class NativeApplicationWindows:IApplicationWindows
     {
         // GetAncestor flag 3 walks up to the root owner window, matching how windows are compared
         // in Activate.
-        IntPtr root=AppAncestor(AppForeground(),3);uint pid;AppPid(root,out pid);
+        IntPtr root=GetAncestor(GetForegroundWindow(),3);uint pid;GetWindowThreadProcessId(root,out pid);
         // Any failure to read the process, such as a PID that has exited or access being denied,
         // yields null instead of a key.
         try{using(var p=System.Diagnostics.Process.GetProcessById((int)pid))return Key(root,pid,p.StartTime.ToUniversalTime().Ticks);}
@@ -48,21 +48,21 @@ sealed class NativeApplicationWindows:IApplicationWindows
     {
         // Keys contain HWND+PID+process start time; a closed window simply stops being returned.
         var windows=new List<AppWindow>();
-        AppEnum(delegate(IntPtr w,IntPtr ignored){
+        EnumWindows(delegate(IntPtr w,IntPtr ignored){
             try
             {
                 // Enumeration stops after 64 windows because returning false ends EnumWindows.
                 if(windows.Count>=64)return false;
                 // This skips invisible windows, windows that have an owner (GW_OWNER 4), and tool
                 // windows (WS_EX_TOOLWINDOW 128 in GWL_EXSTYLE -20).
-                if(!AppVisible(w)||AppOwner(w,4)!=IntPtr.Zero||(AppStyle(w,-20).ToInt64()&128)!=0)return true;
+                if(!IsWindowVisible(w)||GetWindow(w,4)!=IntPtr.Zero||(GetWindowLongPtr(w,-20).ToInt64()&128)!=0)return true;
                 // Windows that DWM reports as cloaked (attribute 14) are skipped when the query
                 // succeeds. A failed query leaves the window in the list.
-                int cloaked;if(AppCloaked(w,14,out cloaked,4)==0&&cloaked!=0)return true;
-                var classBuilder=new StringBuilder(128);AppClass(w,classBuilder,128);
-                if(AppTitleLength(w)==0||classBuilder.ToString()=="Shell_TrayWnd"||classBuilder.ToString()=="Shell_SecondaryTrayWnd"||classBuilder.ToString()=="Progman"||classBuilder.ToString()=="WorkerW")return true;
+                int cloaked;if(DwmGetWindowAttribute(w,14,out cloaked,4)==0&&cloaked!=0)return true;
+                var classBuilder=new StringBuilder(128);GetClassName(w,classBuilder,128);
+                if(GetWindowTextLength(w)==0||classBuilder.ToString()=="Shell_TrayWnd"||classBuilder.ToString()=="Shell_SecondaryTrayWnd"||classBuilder.ToString()=="Progman"||classBuilder.ToString()=="WorkerW")return true;
                 // This program's own windows are left out of the list.
-                uint pid;AppPid(w,out pid);if((int)pid==System.Diagnostics.Process.GetCurrentProcess().Id)return true;
+                uint pid;GetWindowThreadProcessId(w,out pid);if((int)pid==System.Diagnostics.Process.GetCurrentProcess().Id)return true;
                 using(System.Diagnostics.Process p=System.Diagnostics.Process.GetProcessById((int)pid))
                 {
                     string proc=p.ProcessName;
@@ -103,15 +103,15 @@ sealed class NativeApplicationWindows:IApplicationWindows
 
     public bool Activate(AppWindow item)
     {
-        IntPtr w=new IntPtr(item.Handle);uint pid;AppPid(w,out pid);
+        IntPtr w=new IntPtr(item.Handle);uint pid;GetWindowThreadProcessId(w,out pid);
         // The handle is only trusted while it still exists, is visible, and belongs to the
         // recorded PID. This guards against a handle reused by another process.
-        if(!AppExists(w)||pid!=item.Process||!AppVisible(w))return false;
+        if(!IsWindow(w)||pid!=item.Process||!IsWindowVisible(w))return false;
         // Command 9 (SW_RESTORE) un-minimizes the window before activation is attempted.
-        if(AppMinimized(w))AppRestore(w,9);
+        if(IsIconic(w))ShowWindowAsync(w,9);
         // SetForegroundWindow can return false even though the window ended up in front, so the
         // current foreground root is checked as well.
-        return AppActivate(w)||AppAncestor(AppForeground(),3)==w;
+        return SetForegroundWindow(w)||GetAncestor(GetForegroundWindow(),3)==w;
     }
 }
 

@@ -51,10 +51,9 @@ public sealed class NativeDisplayDriver : IDisplayDriver
             {
                 // DisplayMode is a class, so this sets OwnerStarted on the object passed in. The
                 // serialized text below therefore carries the owner's start time.
-                var started = current.StartTime; var marked = original; marked.OwnerStarted = started.ToUniversalTime().Ticks;
+                original.OwnerStarted = current.StartTime.ToUniversalTime().Ticks;
                 var text = Convert.ToBase64String(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(original)));
-                var psi = new ProcessStartInfo(Application.ExecutablePath, "--restore-display " + current.Id + " " + text) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
-                var helper = Process.Start(psi); if (helper == null || helper.HasExited) throw new InvalidOperationException();
+                var helper = Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--restore-display " + current.Id + " " + text) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden }); if (helper == null || helper.HasExited) throw new InvalidOperationException();
                 return new RecoveryGuard(helper);
             }
         }
@@ -74,7 +73,7 @@ public sealed class NativeDisplayDriver : IDisplayDriver
                 // Waits only if the start time matches, so a different process that reuses the
                 // same id is not waited on. If the owner has already gone, the lookup throws and
                 // the restore runs at once.
-                try { using (var process = Process.GetProcessById(id)) { var s = process.StartTime; if (s.ToUniversalTime().Ticks == mode.OwnerStarted) process.WaitForExit(); } }
+                try { using (var process = Process.GetProcessById(id)) { if (process.StartTime.ToUniversalTime().Ticks == mode.OwnerStarted) process.WaitForExit(); } }
                 catch (ArgumentException) { }
                 var driver = new NativeDisplayDriver();
                 // Makes up to three attempts, one second apart.

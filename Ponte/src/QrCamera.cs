@@ -71,17 +71,17 @@ namespace Ponte
                 PcMediaNative.Check(PcMediaNative.Call<SelectStream>(reader, 4)(reader, -2, 0));
                 PcMediaNative.Check(PcMediaNative.Call<SelectStream>(reader, 4)(reader, -4, 1));
                 PcMediaNative.Check(PcMediaNative.MFCreateMediaType(out type));
-                PcMediaNative.SetGuid(type, "48eba18e-f8c9-4687-bf11-0a74c9f96a8f", "73646976-0000-0010-8000-00aa00389b71");
-                PcMediaNative.SetGuid(type, "f7e34c9a-42e8-4714-b74b-cb29d72c35e5", "00000016-0000-0010-8000-00aa00389b71"); // RGB32
+                PcMediaNative.SetGuid(type, PcMediaNative.Major, PcMediaNative.Video);
+                PcMediaNative.SetGuid(type, PcMediaNative.Subtype, PcMediaNative.Rgb32);
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.InputType>(reader, 7)(reader, -4, IntPtr.Zero, type));
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.GetTypeValue>(reader, 6)(reader, -4, out current));
-                Guid frameSizeAttr = new Guid("1652c33d-d6b2-4012-b834-72030849a37d");
+                Guid frameSizeAttr = new Guid(PcMediaNative.Size);
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.GetULong>(current, 8)(current, ref frameSizeAttr, out ulong frameSize));
                 // The frame size packs width in the high 32 bits and height in the low 32, so
                 // 0x0000028000000168 gives 640 by 360.
                 int width = (int)(frameSize >> 32), height = (int)(frameSize & 0xffffffff);
                 if (width <= 0 || height <= 0 || width > 4096 || height > 4096) throw new Exception(UiText.Text("Resolução da câmera não suportada."));
-                Guid strideAttr = new Guid("644b4e48-1e02-4516-b0eb-c01ca9d49ac6");
+                Guid strideAttr = new Guid(PcMediaNative.Stride);
                 int gotStride = PcMediaNative.Call<PcMediaNative.GetUInt>(current, 7)(current, ref strideAttr, out uint rawStride);
                 // When no stride is reported, rows are assumed tightly packed at 4 bytes per
                 // pixel; a negative stride means rows are stored bottom-up.
@@ -93,7 +93,7 @@ namespace Ponte
                 while (!stop) {
                     IntPtr sample = IntPtr.Zero, buffer = IntPtr.Zero;
                     try {
-                        PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.ReadSample>(reader, 9)(reader, -4, 0, out int s1, out int flags, out long t, out sample));
+                        PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.ReadSample>(reader, 9)(reader, -4, 0, out int actual, out int flags, out long t, out sample));
                         // Flag 0x2 marks end of stream and ends the loop; other empty samples just
                         // read again.
                         if (stop || sample == IntPtr.Zero) { if ((flags & 0x2) != 0) break; continue; }
@@ -139,7 +139,7 @@ namespace Ponte
                 PcMediaNative.Release(ref current); PcMediaNative.Release(ref type); PcMediaNative.Release(ref reader); PcMediaNative.Release(ref source);
                 // Every enumerated device is released, not just the first one that was used,
                 // before the array is freed.
-                if (devices != IntPtr.Zero) { for (int i = 0; i < count; i++) { IntPtr d = Marshal.ReadIntPtr(devices, i * IntPtr.Size); Marshal.Release(d); } Marshal.FreeCoTaskMem(devices); }
+                if (devices != IntPtr.Zero) { for (int i = 0; i < count; i++) { Marshal.Release(Marshal.ReadIntPtr(devices, i * IntPtr.Size)); } Marshal.FreeCoTaskMem(devices); }
                 // Shutdown happens in reverse order of startup and only for steps that succeeded.
                 PcMediaNative.Release(ref attrs); if (media) PcMediaNative.MFShutdown(); if (com) PcMediaNative.CoUninitialize();
                 // After closing, any frame the timer never picked up is disposed here since the

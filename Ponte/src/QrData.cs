@@ -24,8 +24,7 @@ namespace Ponte
         {
             if (text == null || text.Length > 4096) throw new ArgumentException("Dados do QR inválidos ou muito grandes.");
             string payload = null;
-            string normalized = text.Replace("\r", "");
-            foreach (var line in normalized.Split('\n')) if (line.Trim().StartsWith("ponte://", StringComparison.OrdinalIgnoreCase)) { if (payload != null) throw new ArgumentException("Use apenas um QR por vez."); payload = line.Trim(); }
+            foreach (var line in text.Replace("\r", "").Split('\n')) if (line.Trim().StartsWith("ponte://", StringComparison.OrdinalIgnoreCase)) { if (payload != null) throw new ArgumentException("Use apenas um QR por vez."); payload = line.Trim(); }
             if (payload == null)
             {
                 if (text.Trim().StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return Create(text.Trim(), "", "");
@@ -33,8 +32,7 @@ namespace Ponte
             }
             if (!payload.StartsWith("ponte://connect?", StringComparison.Ordinal) || payload.IndexOf('#') >= 0) throw new ArgumentException("Formato de QR do Ponte inválido.");
             var fields = new Dictionary<string, string>();
-            string q = payload.Substring(16);
-            foreach (var part in q.Split('&'))
+            foreach (var part in payload.Substring(16).Split('&'))
             {
                 int i = part.IndexOf('=');
                 if (i < 1) throw new ArgumentException("Dados incompletos no QR.");

@@ -27,7 +27,7 @@ public sealed class ReusableInvite {
     public string Code { get { return secret == null ? null : BitConverter.ToString(secret, 0, 16).Replace("-", ""); } }
     private void Persist(byte[] next) { byte[] bytes = next ?? new byte[0]; if (protect) bytes = ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser);
         // Writes to a temp file and then replaces, so a crash never leaves a half-written invite.
-        string folder = Path.GetDirectoryName(Path.GetFullPath(path)); Directory.CreateDirectory(folder); string temp = path + ".tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))); string temp = path + ".tmp";
         File.WriteAllBytes(temp, bytes); if (File.Exists(path)) File.Replace(temp, path, null, true); else File.Move(temp, path);
         // The old secret is cleared only after the file write succeeds.
         if (secret != null) Array.Clear(secret, 0, secret.Length); secret = next; }

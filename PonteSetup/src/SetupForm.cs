@@ -54,7 +54,7 @@ namespace Ponte.Setup {
             Controls.Add(new Label { Text = UiText.Text("Instale o Ponte e prepare a conexão com seu Android."), Location = new Point(32, 94), Size = new Size(532, 32) });
             Controls.Add(new Label { Text = UiText.Text("1   Instalar o Ponte nesta conta do Windows\n\n2   Preparar o Tailscale, se estiver faltando\n\n3   Entrar na sua conta e conectar o celular"), Location = new Point(32, 121), Size = new Size(536, 135) });
             tailscale.Text = UiText.Text("Instalar Tailscale caso esteja faltando"); tailscale.Checked = true; tailscale.Location = new Point(32, 269); tailscale.Size = new Size(525, 32); Controls.Add(tailscale);
-            Label trust = new Label { Text = UiText.Text("O Windows pedirá autorização para preparar o certificado local do Ponte. O instalador oficial do Tailscale abre suas próprias confirmações. Login e acesso remoto são escolhidos por você."), Location = new Point(32, 314), Size = new Size(533, 117), ForeColor = Color.FromArgb(74, 93, 86) }; Controls.Add(trust);
+            Controls.Add(new Label { Text = UiText.Text("O Windows pedirá autorização para preparar o certificado local do Ponte. O instalador oficial do Tailscale abre suas próprias confirmações. Login e acesso remoto são escolhidos por você."), Location = new Point(32, 314), Size = new Size(533, 117), ForeColor = Color.FromArgb(74, 93, 86) });
             LinkLabel terms = new LinkLabel { Text = UiText.Text("Termos do Tailscale"), Location = new Point(32, 442), Size = new Size(200, 30) }; terms.LinkClicked += delegate { Installer.Open("https://tailscale.com/terms", null); }; Controls.Add(terms);
             LinkLabel guide = new LinkLabel { Text = UiText.Text("Guia de primeiro acesso"), Location = new Point(254, 442), Size = new Size(280, 30) }; guide.LinkClicked += delegate { Installer.Open(UiText.GuideUrl("https://guide.example/ponte/Guia-Testadores.html"), null); }; Controls.Add(guide);
             status.Text = UiText.Text("Windows 10/11 de 64 bits") + " · Ponte 0.14.0.10"; status.Location = new Point(32, 487); status.Size = new Size(530, 65); Controls.Add(status);
@@ -79,10 +79,9 @@ namespace Ponte.Setup {
             // Build 19041 corresponds to Windows 10 version 2004, the minimum named in the
             // message; 32-bit systems are refused as well.
             if (!Environment.Is64BitOperatingSystem || Environment.OSVersion.Version.Build < 19041) { MessageBox.Show(UiText.Text("Este instalador requer Windows 10 versão 2004 ou mais recente, ou Windows 11, de 64 bits."), Text); return; }
-            WindowsPrincipal p = new WindowsPrincipal(WindowsIdentity.GetCurrent());
             // An elevated run is refused, because the app is meant for the current user account
             // and elevation is requested only for the steps that need it.
-            if (p.IsInRole(WindowsBuiltInRole.Administrator)) { MessageBox.Show(UiText.Text("Abra este instalador normalmente, sem Executar como administrador. Ele pedirá a permissão do Windows quando necessário e instalará na sua conta."), Text); return; }
+            if (new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) { MessageBox.Show(UiText.Text("Abra este instalador normalmente, sem Executar como administrador. Ele pedirá a permissão do Windows quando necessário e instalará na sua conta."), Text); return; }
             // The checkbox is read on the UI thread before Task.Run, and the worker uses only this
             // copy.
             bool wantTailscale = tailscale.Checked;
@@ -99,8 +98,7 @@ namespace Ponte.Setup {
                         Status(UiText.Text("Confirme a autorização do Windows para preparar o Ponte…"));
                         string stage = Installer.Prepare();
                         Status(UiText.Text("Instalando o Ponte na sua conta…"));
-                        string installed = Installer.RunPS("install.ps1", "Stage", stage);
-                        appId = installed.Split(new[]{"APPID="}, StringSplitOptions.None)[1].Trim();
+                        appId = Installer.RunPS("install.ps1", "Stage", stage).Split(new[]{"APPID="}, StringSplitOptions.None)[1].Trim();
                     }
                     if (wantTailscale && Installer.TailscalePath() == null) {
                         Status(UiText.Text("Baixando o instalador oficial do Tailscale…"));
@@ -111,11 +109,11 @@ namespace Ponte.Setup {
                         using (DownloadClient c = new DownloadClient()) c.DownloadFile("https://pkgs.tailscale.com/stable/tailscale-setup-latest.exe", exe);
                         Installer.RunPS("tailscale.ps1", "File", exe);
                         Status(UiText.Text("Conclua a instalação na janela do Tailscale…"));
-                        using (Process tp = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true })) {
-                            tp.WaitForExit();
+                        using (Process setup = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true })) {
+                            setup.WaitForExit();
                             // Exit code 3010 counts as success as well as 0; any other code stops
                             // here, after the Ponte install has already finished.
-                            if (tp.ExitCode != 0 && tp.ExitCode != 3010) throw new Exception(UiText.Text("Ponte instalado. A instalação do Tailscale não foi concluída; você pode tentar novamente."));
+                            if (setup.ExitCode != 0 && setup.ExitCode != 3010) throw new Exception(UiText.Text("Ponte instalado. A instalação do Tailscale não foi concluída; você pode tentar novamente."));
                         }
                         // A zero exit code alone is not trusted: the Tailscale path is looked up
                         // again, and if it is still missing the run fails even though the
@@ -126,11 +124,11 @@ namespace Ponte.Setup {
                 // Reached only when every worker step succeeded. Tailscale is checked again here
                 // because it may have been present already, or the user may have left the box
                 // unchecked.
-                install.Visible = false; openPonte.Visible = true; string tp2 = Installer.TailscalePath();
+                install.Visible = false; openPonte.Visible = true; string tailscaleExe = Installer.TailscalePath();
                 // Tailscale is launched only when the user asked for it; a copy that was already
                 // installed is not opened otherwise.
-                if (wantTailscale && tp2 != null) Installer.Open(tp2, null);
-                Status(tp2 != null ? UiText.Text("Ponte pronto. Entre no Tailscale e conecte o celular pelo guia.") : UiText.Text("Ponte pronto. Instale o Tailscale antes de conectar o celular."));
+                if (wantTailscale && tailscaleExe != null) Installer.Open(tailscaleExe, null);
+                Status(tailscaleExe != null ? UiText.Text("Ponte pronto. Entre no Tailscale e conecte o celular pelo guia.") : UiText.Text("Ponte pronto. Instale o Tailscale antes de conectar o celular."));
             } catch (Exception ex) { Status(UiText.Text("Não foi possível concluir todas as etapas.")); MessageBox.Show(UiText.Text(ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Information); install.Enabled = true; }
             finally { busy = false; close.Enabled = true; tailscale.Enabled = true; progress.Visible = false; }
         }
