@@ -18,7 +18,7 @@ typedef struct { void **vt; int refs; volatile int shut; int width, height; uint
 
 static const GUID SourceType = { 0xc60ac5fe, 0x252a, 0x478f, { 0xa0, 0xef, 0xbc, 0x8f, 0xa5, 0xf7, 0xca, 0xd3 } };
 static const GUID VideoCapture = { 0x8ac3587a, 0x4ae7, 0x42d8, { 0x99, 0xe0, 0x0a, 0x60, 0x13, 0xee, 0xf9, 0x0f } };
-static const GUID IMediaSource = { 0x279a808d, 0xaec7, 0x40c8, { 0x9c, 0x6b, 0xa6, 0xb4, 0x92, 0xc7, 0x8a, 0x66 } };
+static const GUID IMFMediaSource = { 0x279a808d, 0xaec7, 0x40c8, { 0x9c, 0x6b, 0xa6, 0xb4, 0x92, 0xc7, 0x8a, 0x66 } };
 
 static HRESULT NotImpl(void) { return (HRESULT)0x80004001; }
 static uint32_t AddRef(Camera *self) { return ++self->refs; }
@@ -74,7 +74,7 @@ static Camera *Make(void **vt) { Camera *made = calloc(1, sizeof(Camera)); made-
 static HRESULT ActivateObject(Camera *self, const GUID *iid, Camera **source)
 {
     *source = NULL;
-    if (memcmp(iid, &IMediaSource, sizeof(GUID))) return (HRESULT)0x80004002;
+    if (memcmp(iid, &IMFMediaSource, sizeof(GUID))) return (HRESULT)0x80004002;
     Camera *made = Make(sourceVt);
     HRESULT hr = Load(made, getenv("PONTE_CAMERA"));
     if (hr < 0) Release(made); else *source = made;

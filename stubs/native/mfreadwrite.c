@@ -40,7 +40,6 @@ static const GUID SampleRate = { 0x5faeeae7, 0x0290, 0x4c31, { 0x9e, 0x8a, 0xc5,
 static const GUID Stride = { 0x644b4e48, 0x1e02, 0x4516, { 0xb0, 0xeb, 0xc0, 0x1c, 0xa9, 0xd4, 0x9a, 0xc6 } };
 static const GUID Video = { 0x73646976, 0x0000, 0x0010, { 0x80, 0x00, 0x00, 0xaa, 0x00, 0x38, 0x9b, 0x71 } };
 static const GUID Rgb32 = { 0x00000016, 0x0000, 0x0010, { 0x80, 0x00, 0x00, 0xaa, 0x00, 0x38, 0x9b, 0x71 } };
-#define VIDEO 0x73646976 /* MFMediaType_Video's first field; Audio is 0x73647561 */
 
 /* IMFAttributes slots: GetUINT32 7, GetUINT64 8, GetGUID 10. */
 static HRESULT GetGuid(Unknown *type, const GUID *key, GUID *value) { return ((HRESULT (*)(Unknown *, const GUID *, GUID *))type->vt[10])(type, key, value); }
@@ -60,7 +59,7 @@ static HRESULT AddStream(Writer *self, Unknown *type, int32_t *stream)
     for (int i = 0; i < 4; i++) { int c = (subtype.a >> (8 * i)) & 0xff; printable &= c >= 32 && c < 127; name[i] = c; }
     if (printable) name[4] = 0; else snprintf(name, sizeof name, "0x%x", subtype.a);
     *stream = self->streams++;
-    if (major.a == VIDEO)
+    if (major.a == Video.a)
     {
         uint64_t size = Wide(type, &FrameSize), rate = Wide(type, &FrameRate);
         fprintf(self->file, "stream %d video %s %ux%u %u/%u\n", *stream, name, (unsigned)(size >> 32), (unsigned)size, (unsigned)(rate >> 32), (unsigned)rate);

@@ -20,10 +20,10 @@ typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
 int CoInitializeEx(void *reserved, int flags) { return 0; }
 void CoUninitialize(void) { }
 
-static const GUID Enumerator = { 0xbcde0395, 0xe52f, 0x467c, { 0x8e, 0x3d, 0xc4, 0x57, 0x92, 0x91, 0x69, 0x2e } };
-static const GUID IEnumerator = { 0xa95664d2, 0x9614, 0x4f35, { 0xa7, 0x46, 0xde, 0x8d, 0xb6, 0x36, 0x17, 0xe6 } };
+static const GUID MMDeviceEnumerator = { 0xbcde0395, 0xe52f, 0x467c, { 0x8e, 0x3d, 0xc4, 0x57, 0x92, 0x91, 0x69, 0x2e } };
+static const GUID IMMDeviceEnumerator = { 0xa95664d2, 0x9614, 0x4f35, { 0xa7, 0x46, 0xde, 0x8d, 0xb6, 0x36, 0x17, 0xe6 } };
 static const GUID IAudioClient = { 0x1cb9ad4c, 0xdbfa, 0x4c32, { 0xb1, 0x78, 0xc2, 0xf5, 0x68, 0xa7, 0x03, 0xb2 } };
-static const GUID ICaptureClient = { 0xc8adbd64, 0xe71e, 0x48a0, { 0xa4, 0xde, 0x18, 0x5c, 0x39, 0x5c, 0xd3, 0x17 } };
+static const GUID IAudioCaptureClient = { 0xc8adbd64, 0xe71e, 0x48a0, { 0xa4, 0xde, 0x18, 0x5c, 0x39, 0x5c, 0xd3, 0x17 } };
 static const GUID FriendlyName = { 0xa45c254e, 0xdf1c, 0x4efd, { 0x80, 0x20, 0x67, 0xd1, 0x46, 0xa8, 0x50, 0xe0 } }; /* PKEY_Device_FriendlyName, 14 */
 static const GUID FloatFormat = { 3, 0, 0x10, { 0x80, 0x00, 0x00, 0xaa, 0x00, 0x38, 0x9b, 0x71 } }; /* KSDATAFORMAT_SUBTYPE_IEEE_FLOAT */
 static int Same(const GUID *a, const GUID *b) { return a && !memcmp(a, b, sizeof(GUID)); }
@@ -171,7 +171,7 @@ static HRESULT Stop(Client *self) { if (!self->initialized) return NOTINITIALIZE
 static HRESULT GetService(Client *self, const GUID *iid, Object **service)
 {
     if (!self->initialized) return NOTINITIALIZED;
-    if (!Same(iid, &ICaptureClient)) return NOINTERFACE;
+    if (!Same(iid, &IAudioCaptureClient)) return NOINTERFACE;
     *service = Make(sizeof(Object), captureVt, &self->base);
     return 0;
 }
@@ -216,8 +216,8 @@ static void Table(void **vt, int size, int count, ...)
 HRESULT CoCreateInstance(const GUID *clsid, void *outer, int context, const GUID *iid, Object **instance)
 {
     *instance = NULL;
-    if (!Same(clsid, &Enumerator)) return (HRESULT)0x80040154; /* REGDB_E_CLASSNOTREG */
-    if (!Same(iid, &IEnumerator)) return NOINTERFACE;
+    if (!Same(clsid, &MMDeviceEnumerator)) return (HRESULT)0x80040154; /* REGDB_E_CLASSNOTREG */
+    if (!Same(iid, &IMMDeviceEnumerator)) return NOINTERFACE;
     if (!deviceVt[0])
     {
         Table(deviceVt, 7, 6, NotImpl, Static, Static, Activate, OpenPropertyStore, GetId);

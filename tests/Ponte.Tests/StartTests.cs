@@ -19,8 +19,7 @@ namespace Ponte.Tests
                 window.Show();
                 foreach (var page in new[] { "Avisos", "Configurações", "Início" })
                 {
-                    var button = window.Controls.OfType<Panel>().SelectMany(panel => panel.Controls.OfType<Button>()).Single(b => b.Text == page);
-                    button.PerformClick();
+                    window.Controls.OfType<Panel>().SelectMany(panel => panel.Controls.OfType<Button>()).Single(b => b.Text == page).PerformClick();
                     Application.DoEvents();
                 }
                 Assert.Contains(window.Controls.Cast<Control>().SelectMany(Texts), text => text == "Permitir acesso a este PC");
