@@ -12,8 +12,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using ZXing;
 using ZXing.Common;
-using MfRational = System.UInt64;
-using MfAttributeKey = System.Guid;
 
 namespace Ponte
 {
@@ -546,7 +544,7 @@ namespace Ponte
             var k = new Guid(key);
             // A ratio is packed with the first value in the high 32 bits: 30/1 becomes
             // 0x0000001E00000001.
-            Check(Call<ULongValue>(type, 22)(type, ref k, (MfRational)first << 32 | second));
+            Check(Call<ULongValue>(type, 22)(type, ref k, (ulong)first << 32 | second));
         }
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] public delegate int AddStream(IntPtr self, IntPtr type, out int stream);

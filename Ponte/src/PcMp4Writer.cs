@@ -29,7 +29,7 @@ namespace Ponte
             if (width < 2 || height < 2 || width > 1920 || height > 1920 || width % 2 != 0 || height % 2 != 0 || fps < 1 || fps > 30)
                 throw new ArgumentException("Formato de gravação inválido.");
             Width = width; Height = height; Fps = fps;
-            IntPtr stop = IntPtr.Zero, input = IntPtr.Zero;
+            IntPtr output = IntPtr.Zero, input = IntPtr.Zero;
             try
             {
                 // An existing file is refused rather than overwritten, so a recording can never
@@ -40,25 +40,25 @@ namespace Ponte
                 PcMediaNative.Check(PcMediaNative.MFStartup(0x20070, 0));
                 started = true;
                 PcMediaNative.Check(PcMediaNative.MFCreateSinkWriterFromURL(path, IntPtr.Zero, IntPtr.Zero, out writer));
-                stop = MediaType("34363248-0000-0010-8000-00aa00389b71");
+                output = MediaType(PcMediaNative.H264);
                 // Target bitrate is width × height × 3 bits per second, held between 800,000 and
                 // 6,000,000; 1280×720 gives 2,764,800, and 1920×1080 would give 6,220,800, which
                 // is capped at 6,000,000.
-                PcMediaNative.SetUInt(stop, "20332624-fb0d-4d9e-bd0d-cbf6786c102e", (uint)Math.Max(800000, Math.Min(6000000, (long)width * height * 3)));
-                PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.AddStream>(writer, 3)(writer, stop, out stream));
-                input = MediaType("00000016-0000-0010-8000-00aa00389b71");
+                PcMediaNative.SetUInt(output, PcMediaNative.Bitrate, (uint)Math.Max(800000, Math.Min(6000000, (long)width * height * 3)));
+                PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.AddStream>(writer, 3)(writer, output, out stream));
+                input = MediaType(PcMediaNative.Rgb32);
                 // Each input row is width × 4 bytes, matching the tightly packed 32-bit rows that
                 // Add copies into the buffer.
-                PcMediaNative.SetUInt(input, "644b4e48-1e02-4516-b0eb-c01ca9d49ac6", (uint)(width * 4));
+                PcMediaNative.SetUInt(input, PcMediaNative.Stride, (uint)(width * 4));
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.InputType>(writer, 4)(writer, stream, input, IntPtr.Zero));
                 if (audio)
                 {
                     // The video types are released before the audio types are made, because the
                     // same two locals are reused and the finally block releases only their latest
                     // values.
-                    PcMediaNative.Release(ref stop); PcMediaNative.Release(ref input);
-                    stop = AudioType(true);
-                    PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.AddStream>(writer, 3)(writer, stop, out audioStream));
+                    PcMediaNative.Release(ref output); PcMediaNative.Release(ref input);
+                    output = AudioType(true);
+                    PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.AddStream>(writer, 3)(writer, output, out audioStream));
                     input = AudioType(false);
                     PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.InputType>(writer, 4)(writer, audioStream, input, IntPtr.Zero));
                 }
@@ -74,7 +74,7 @@ namespace Ponte
                 if (com) { PcMediaNative.CoUninitialize(); com = false; }
                 throw;
             }
-            finally { PcMediaNative.Release(ref stop); PcMediaNative.Release(ref input); }
+            finally { PcMediaNative.Release(ref output); PcMediaNative.Release(ref input); }
         }
         IntPtr MediaType(string subtype)
         {
@@ -82,12 +82,12 @@ namespace Ponte
             PcMediaNative.Check(PcMediaNative.MFCreateMediaType(out type));
             try
             {
-                PcMediaNative.SetGuid(type, "48eba18e-f8c9-4687-bf11-0a74c9f96a8f", "73646976-0000-0010-8000-00aa00389b71");
-                PcMediaNative.SetGuid(type, "f7e34c9a-42e8-4714-b74b-cb29d72c35e5", subtype);
-                PcMediaNative.SetUInt(type, "e2724bb8-e676-4806-b4b2-a8d6efb44ccd", 2);
-                PcMediaNative.SetRatio(type, "1652c33d-d6b2-4012-b834-72030849a37d", (uint)Width, (uint)Height);
-                PcMediaNative.SetRatio(type, "c459a2e8-3d2c-4e44-b132-fee5156c7bb0", (uint)Fps, 1);
-                PcMediaNative.SetRatio(type, "c6376a1e-8d0a-4027-be45-6d9a0ad39bb6", 1, 1);
+                PcMediaNative.SetGuid(type, PcMediaNative.Major, PcMediaNative.Video);
+                PcMediaNative.SetGuid(type, PcMediaNative.Subtype, subtype);
+                PcMediaNative.SetUInt(type, PcMediaNative.Interlace, 2);
+                PcMediaNative.SetRatio(type, PcMediaNative.Size, (uint)Width, (uint)Height);
+                PcMediaNative.SetRatio(type, PcMediaNative.Rate, (uint)Fps, 1);
+                PcMediaNative.SetRatio(type, PcMediaNative.Aspect, 1, 1);
                 return type;
             }
             catch { PcMediaNative.Release(ref type); throw; }
@@ -98,13 +98,13 @@ namespace Ponte
             PcMediaNative.Check(PcMediaNative.MFCreateMediaType(out type));
             try
             {
-                PcMediaNative.SetGuid(type, "48eba18e-f8c9-4687-bf11-0a74c9f96a8f", "73647561-0000-0010-8000-00aa00389b71");
-                PcMediaNative.SetGuid(type, "f7e34c9a-42e8-4714-b74b-cb29d72c35e5", aac ? "00001610-0000-0010-8000-00aa00389b71" : "00000001-0000-0010-8000-00aa00389b71");
-                PcMediaNative.SetUInt(type, "37e48bf5-645e-4c5b-89de-ada9e29b696a", 2);
-                PcMediaNative.SetUInt(type, "5faeeae7-0290-4c31-9e8a-c534f68d9dba", 48000);
-                PcMediaNative.SetUInt(type, "f2deb57f-40fa-4764-aa33-ed4f2d1ff669", 16);
-                PcMediaNative.SetUInt(type, "322de230-9eeb-43bd-ab7a-ff412251541d", (uint)(aac ? 1 : 4));
-                PcMediaNative.SetUInt(type, "1aab75c8-cfef-451c-ab95-ac034b8e1731", (uint)(aac ? 16000 : 192000));
+                PcMediaNative.SetGuid(type, PcMediaNative.Major, PcMediaNative.Audio);
+                PcMediaNative.SetGuid(type, PcMediaNative.Subtype, aac ? PcMediaNative.Aac : PcMediaNative.Pcm);
+                PcMediaNative.SetUInt(type, PcMediaNative.Channels, 2);
+                PcMediaNative.SetUInt(type, PcMediaNative.AudioRate, 48000);
+                PcMediaNative.SetUInt(type, PcMediaNative.AudioBits, 16);
+                PcMediaNative.SetUInt(type, PcMediaNative.AudioAlign, (uint)(aac ? 1 : 4));
+                PcMediaNative.SetUInt(type, PcMediaNative.AudioBytes, (uint)(aac ? 16000 : 192000));
                 if (aac)
                 {
                     PcMediaNative.SetUInt(type, "bfbabe79-7434-4d1c-94f0-72a3b9e17188", 0);
@@ -140,11 +140,11 @@ namespace Ponte
                 // ticks by multiplying by 10,000,000 and dividing by 48000; frame 48000 starts at
                 // 10,000,000, one second. The multiplication happens before the division so short
                 // offsets keep their precision.
-                long start = firstFrame * 10000000L / 48000;
+                long start = firstFrame * TimeSpan.TicksPerSecond / 48000;
                 // Each frame is 4 bytes (two 16-bit channels), so a 19,200-byte block is 4,800
                 // frames, and 4,800 × 10,000,000 / 48000 gives a duration of 1,000,000 ticks, 100
                 // ms.
-                long duration = (pcm.Length / 4) * 10000000L / 48000;
+                long duration = (pcm.Length / 4) * TimeSpan.TicksPerSecond / 48000;
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.TimeValue>(sample, 36)(sample, start)); // Sample time
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.TimeValue>(sample, 38)(sample, duration)); // Duration
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.WriteSample>(writer, 6)(writer, audioStream, sample));
@@ -193,7 +193,7 @@ namespace Ponte
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.PointerValue>(sample, 42)(sample, buffer));
                 // Integer division, so at 30 fps each frame lasts 333,333 ticks, and at 7 fps it
                 // lasts 1,428,571 ticks.
-                long duration = 10000000 / Fps;
+                long duration = TimeSpan.TicksPerSecond / Fps;
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.TimeValue>(sample, 36)(sample, time));
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.TimeValue>(sample, 38)(sample, duration));
                 PcMediaNative.Check(PcMediaNative.Call<PcMediaNative.WriteSample>(writer, 6)(writer, stream, sample));
@@ -295,13 +295,13 @@ namespace Ponte
         }
         void RefreshChoice()
         {
-            bool mic = Mode == "mic" || Mode == "both", remote = Mode == "remote" || Mode == "both";
-            this.mic.Enabled = micVolume.Enabled = mic; remoteVolume.Enabled = remote;
+            bool microphone = Mode == "mic" || Mode == "both", remote = Mode == "remote" || Mode == "both";
+            mic.Enabled = micVolume.Enabled = microphone; remoteVolume.Enabled = remote;
             // Start needs a chosen microphone whenever narration is included, and needs the other
             // PC to support remote sound whenever remote audio is included.
-            start.Enabled = (!mic || this.mic.SelectedItem != null) && (!remote || remoteAvailable);
+            start.Enabled = (!microphone || mic.SelectedItem != null) && (!remote || remoteAvailable);
             note.Text = remote && !remoteAvailable ? UiText.Text("Atualize o Ponte no outro PC para gravar o som remoto.")
-                : mic && this.mic.SelectedItem == null ? UiText.Text("Aguardando um microfone disponível neste PC…")
+                : microphone && mic.SelectedItem == null ? UiText.Text("Aguardando um microfone disponível neste PC…")
                 : UiText.Text("A narração fica somente no vídeo salvo. O áudio remoto usa a saída padrão do outro PC.");
         }
     }

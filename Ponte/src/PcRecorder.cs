@@ -62,8 +62,8 @@ namespace Ponte
                     if (now < due) { stop.Wait((int)((due - now) / 48) + 1); continue; }
                     var frame = Interlocked.Exchange(ref offered, null);
                     if (frame != null) Draw(frame);
-                    writer.Add(canvas, slot * 10000000L / Fps);
-                    Interlocked.Exchange(ref length, (slot + 1) * 10000000L / Fps);
+                    writer.Add(canvas, slot * TimeSpan.TicksPerSecond / Fps);
+                    Interlocked.Exchange(ref length, (slot + 1) * TimeSpan.TicksPerSecond / Fps);
                     if (mix != null) Audio(clock.Now - PcAudioMix.Latency);
                     // Slots the loop fell behind on are skipped, so the video keeps the clock's pace.
                     slot = Math.Max(slot + 1, (clock.Now - origin) * Fps / 48000);

@@ -401,7 +401,7 @@ namespace Ponte
                     // when the using block ends.
                     transfer = new Bitmap(image);
                 }
-                var pending = transfer;
+                var bitmap = transfer;
                 // Ownership of the bitmap passes to the UI delegate, so it is nulled here to keep
                 // the outer catch from disposing a frame that has already been handed over.
                 transfer = null;
@@ -413,8 +413,8 @@ namespace Ponte
                         {
                             // The form can close between BeginInvoke and this delegate running, so
                             // the frame must be disposed here or it leaks.
-                            if (IsDisposed || surface.IsDisposed) { pending.Dispose(); return; }
-                            surface.SetFrame(pending, frame.View);
+                            if (IsDisposed || surface.IsDisposed) { bitmap.Dispose(); return; }
+                            surface.SetFrame(bitmap, frame.View);
                             // The raw bytes are kept, not the bitmap, so a recording can start
                             // from the last frame, and the recorder receives the same encoded
                             // data.
@@ -426,10 +426,10 @@ namespace Ponte
                                 if (Connected != null) Connected();
                             }
                         }
-                        finally { Interlocked.Exchange(ref this.pending, 0); }
+                        finally { Interlocked.Exchange(ref pending, 0); }
                     }));
                 }
-                catch { pending.Dispose(); throw; }
+                catch { bitmap.Dispose(); throw; }
             }
             catch
             {
@@ -507,9 +507,8 @@ namespace Ponte
             // variants carry Alt combinations, so they must be forwarded as well.
             if (message.Msg == 0x100 || message.Msg == 0x101 || message.Msg == 0x104 || message.Msg == 0x105)
             {
-                var key = message.WParam;
                 // F11 is always kept locally for fullscreen, whether or not the surface has focus.
-                if (key.ToInt32() == 0x7A)
+                if (message.WParam.ToInt32() == (int)Keys.F11)
                 {
                     bool down = message.Msg == 0x100 || message.Msg == 0x104;
                     // Bit 30 of lParam is set on auto-repeat. Together with fullscreenKeyHeld,
@@ -530,7 +529,7 @@ namespace Ponte
                 bool down = message.Msg == 0x100 || message.Msg == 0x104;
                 // Ctrl+Alt+Home returns the keyboard to the local window by moving focus to the
                 // toolbar button and leaving fullscreen.
-                if (down && virtualKey == 0x24 &&
+                if (down && virtualKey == (int)Keys.Home &&
                     (ModifierKeys & (Keys.Control | Keys.Alt)) == (Keys.Control | Keys.Alt))
                 {
                     session.Focus(false);

@@ -42,7 +42,7 @@ namespace Ponte.Tests
             var audio = Samples(lines, 1);
             Assert.Equal(0, audio[0][0]);
             Assert.All(audio.Skip(1).Zip(audio, (next, previous) => next[0] - previous[0] - previous[1]), gap => Assert.InRange(gap, 0, 1));
-            Assert.InRange(audio.Sum(sample => sample[2]) / 4 - (audio.Last()[0] + audio.Last()[1]) * 48000 / 10000000, -2, 2);
+            Assert.InRange(audio.Sum(sample => sample[2]) / 4 - (audio.Last()[0] + audio.Last()[1]) * 48000 / TimeSpan.TicksPerSecond, -2, 2);
             // Each /audio read goes on from the position the previous one answered, with one id.
             List<string[]> calls;
             lock (host.Audio) calls = host.Calls.ToList();
