@@ -1,11 +1,8 @@
 using Microsoft.Win32;
 using System;
 using System.Drawing;
-using System.Drawing.Text;
 using System.IO;
-using System.ComponentModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;

@@ -1,14 +1,4 @@
 using System.Collections.Generic;
-using System.Collections;
-using System.Drawing.Imaging;
-using System.IO.Pipes;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using ZXing;
 
 namespace Ponte {
 /// <summary>

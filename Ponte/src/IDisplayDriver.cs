@@ -1,7 +1,4 @@
 using System;
-using System.Drawing.Imaging;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 
 namespace Ponte {
 /// <summary>

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.Net.Sockets;
-using System.Windows.Forms;
 
 namespace Ponte {
 /// <summary>

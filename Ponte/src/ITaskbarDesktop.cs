@@ -1,7 +1,3 @@
-using System.Drawing.Imaging;
-using System.Net.Sockets;
-using System.Windows.Forms;
-
 namespace Ponte {
 /// <summary>
 /// Supplies a separate frame of the taskbar.

@@ -4,14 +4,9 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
-using System.IO.Pipes;
-using System.Reflection.Emit;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using ZXing;
-using ZXing.Common;
 
 namespace Ponte
 {

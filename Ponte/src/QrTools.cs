@@ -1,20 +1,10 @@
 using System;
 using System.IO;
-using System.IO.Pipes;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Media;
-using System.Runtime.Versioning;
 using ZXing;
 using ZXing.Common;
 
