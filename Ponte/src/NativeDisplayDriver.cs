@@ -11,15 +11,15 @@ namespace Ponte {
 public sealed class NativeDisplayDriver : IDisplayDriver
 {
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern bool EnumDisplaySettingsEx(string device, int mode, ref MODE data, uint flags);
+        private static extern bool EnumDisplaySettingsEx(string device, int mode, ref DEVMODE data, uint flags);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern int ChangeDisplaySettingsEx(string device, ref MODE mode, IntPtr window, uint flags, IntPtr parameter);
+        private static extern int ChangeDisplaySettingsEx(string device, ref DEVMODE mode, IntPtr window, uint flags, IntPtr parameter);
         public int LastResult { get; private set; }
-        public static int NativeModeSize { get { return Marshal.SizeOf(typeof(MODE)); } }
+        public static int NativeModeSize { get { return Marshal.SizeOf(typeof(DEVMODE)); } }
         /// <summary>
         /// Mode -1 reads the current settings. Size must be filled in before the call.
         /// </summary>
-        private static MODE Current(string device) { MODE m = new MODE { Size = (ushort)Marshal.SizeOf(typeof(MODE)) }; if (!EnumDisplaySettingsEx(device, -1, ref m, 0)) throw new InvalidOperationException(); return m; }
+        private static DEVMODE Current(string device) { DEVMODE m = new DEVMODE { Size = (ushort)Marshal.SizeOf(typeof(DEVMODE)) }; if (!EnumDisplaySettingsEx(device, -1, ref m, 0)) throw new InvalidOperationException(); return m; }
         public DisplayMode Read() { var device = Screen.PrimaryScreen.DeviceName; var m = Current(device); return new DisplayMode { Device = device, Width = m.Width, Height = m.Height, Orientation = m.Orientation, Frequency = m.Frequency, Bits = m.Bits }; }
         private bool Change(DisplayMode value, uint flags)
         {
@@ -88,7 +88,7 @@ public sealed class NativeDisplayDriver : IDisplayDriver
             return true;
         }
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct MODE
+        private struct DEVMODE
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Device;
             public ushort Spec, Driver, Size, Extra; public uint Fields; public int X, Y; public uint Orientation, Fixed;
