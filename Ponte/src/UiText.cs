@@ -16,7 +16,8 @@ namespace Ponte {
         /// </summary>
         public static string Normalize(string value) { value = (value ?? "").ToLowerInvariant(); return value.StartsWith("en") ? "en" : value.StartsWith("es") ? "es" : "pt"; }
         public static void Init(string folder = null, bool preview = false) {
-            // The catalog loads once per process. Later Init calls only set the save path and re-read the language.
+            // The catalog loads once per process. Later Init calls only set the save path and
+            // re-read the language.
             if (catalog == null) using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ponte.i18n.json"))
                 if (stream != null) using (StreamReader reader = new StreamReader(stream)) catalog = new JavaScriptSerializer { MaxJsonLength = 2000000 }.Deserialize<Dictionary<string, string[]>>(reader.ReadToEnd());
                 else catalog = new Dictionary<string, string[]>();
